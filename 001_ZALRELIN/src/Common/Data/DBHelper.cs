@@ -236,6 +236,10 @@ namespace ZALRELIN.Common.Data
         /// </summary>
         private CommandDataAdapter GetDataAdapter(string commandText, params SQLiteParameter[] p)
         {
+            if (connection.State != ConnectionState.Open)
+            {
+                connection.Open();
+            }
             CommandDataAdapter commandDataAdapter;
             if (dataAdapters.TryGetValue(commandText, out commandDataAdapter))
             {
@@ -245,10 +249,6 @@ namespace ZALRELIN.Common.Data
             {
                 commandDataAdapter = new CommandDataAdapter(connection, commandText, p);
                 dataAdapters.Add(commandText, commandDataAdapter);
-            }
-            if (connection.State != ConnectionState.Open)
-            {
-                connection.Open();
             }
             return commandDataAdapter;
         }
@@ -257,6 +257,10 @@ namespace ZALRELIN.Common.Data
         /// </summary>
         private SQLiteDataAdapter GetAdapter(string commandText, params SQLiteParameter[] p)
         {
+            if (connection.State != ConnectionState.Open)
+            {
+                connection.Open();
+            }
             CommandDataAdapter commandDataAdapter;
             if (dataAdapters.TryGetValue(commandText, out commandDataAdapter))
             {
@@ -266,10 +270,6 @@ namespace ZALRELIN.Common.Data
             {
                 commandDataAdapter = new CommandDataAdapter(connection, commandText, p);
                 dataAdapters.Add(commandText, commandDataAdapter);
-            }
-            if (connection.State != ConnectionState.Open)
-            {
-                connection.Open();
             }
             return commandDataAdapter.DataAdapter;
         }
@@ -279,6 +279,10 @@ namespace ZALRELIN.Common.Data
         /// </summary>
         private SQLiteCommand GetCommand(string commandText, params SQLiteParameter[] p)
         {
+            if (connection.State != ConnectionState.Open)
+            {
+                connection.Open();
+            }
             CommandDataAdapter commandDataAdapter;
             if (dataAdapters.TryGetValue(commandText, out commandDataAdapter))
             {
@@ -288,10 +292,6 @@ namespace ZALRELIN.Common.Data
             {
                 commandDataAdapter = new CommandDataAdapter(connection, commandText, p);
                 dataAdapters.Add(commandText, commandDataAdapter);
-            }
-            if (connection.State != ConnectionState.Open)
-            {
-                connection.Open();
             }
             return commandDataAdapter.Command;
         }
@@ -455,7 +455,10 @@ namespace ZALRELIN.Common.Data
         }
         private SQLiteDataAdapter CheckAddTableAdapter(string tableName, Type objType)
         {
-            DataTableSerializer serializer = GetSerializer(tableName, objType);
+            // A cached table is not emptied here: UpdateDataList has just filled it.
+            DataTableSerializer serializer;
+            if (!tables.TryGetValue(tableName, out serializer))
+                serializer = GetSerializer(tableName, objType);
             return serializer.dataAdapter;
         }
         /// <summary>
@@ -471,13 +474,15 @@ namespace ZALRELIN.Common.Data
                 retSerializer.dataAdapter = AddTableAdapter(tableName);
                 retSerializer.table = new DataTable();
                 retSerializer.dataAdapter.Fill(retSerializer.table);
-                retSerializer.serializer = new DataSerializer(objType, retSerializer.table);
                 tables.Add(tableName, retSerializer);
             }
             else
             {
                 retSerializer.table.Clear();
             }
+            // A table first written through UpdateDataTable has no type yet; the first list sets it.
+            if (retSerializer.serializer == null && objType != null)
+                retSerializer.serializer = new DataSerializer(objType, retSerializer.table);
             return retSerializer;
         }
         /// <summary>
