@@ -27,11 +27,6 @@ namespace DORLAVIO.Engine
         }
     }
 
-    public static class SkinUtils
-    {
-        public static readonly String ImageFileFilters = "Image files (*.png;*.bmp;*.jpg;*.gif)|*.png;*.bmp;*.jpg;*.jpeg;*.gif|All files (*.*)|*.*";
-    }
-
     /// <summary>
     /// Reads skin files and their images from disk for the engine.
     /// </summary>

@@ -13,6 +13,7 @@ using Microsoft.VisualStudio.Shell;
 using System.Diagnostics;
 using System.IO;
 using System.Xml.XPath;
+using SelectionContainer = Microsoft.VisualStudio.Shell.SelectionContainer;
 
 namespace DORLAVIO.SkinEditor
 {

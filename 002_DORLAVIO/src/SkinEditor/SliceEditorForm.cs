@@ -18,6 +18,8 @@ namespace DORLAVIO.SkinEditor
     using System.Drawing.Drawing2D;
     using System.Drawing.Imaging;
     using System.ComponentModel;
+    using HtmlDocument = DORLAVIO.Html.HtmlDocument;
+    using HtmlElement = DORLAVIO.Html.HtmlElement;
 
     /// <summary>
     /// 图形修剪窗口
