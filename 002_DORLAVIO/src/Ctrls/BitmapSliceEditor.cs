@@ -29,7 +29,6 @@ namespace DORLAVIO.Ctrls
 
         public BitmapSliceEditor()
         {
-            SetStyle(ControlStyles.SupportsTransparentBackColor, true);
             BackColor = Color.Transparent;
         }
 

@@ -17,6 +17,11 @@ namespace DORLAVIO.Ctrls
         /// </summary>
         public static Point DragStartMousePos;
 
+        public GControl()
+        {
+            SetStyle(ControlStyles.SupportsTransparentBackColor, true);
+        }
+
         private Point ScrollOffset
         {
             get
@@ -134,7 +139,12 @@ namespace DORLAVIO.Ctrls
         public override String Text
         {
             get { return Inner.Text; }
-            set { Inner.Text = value; }
+            set
+            {
+                Inner.Text = value;
+                if (AutoSize)
+                    Size = Inner.GetPreferredSize(Size.Empty);
+            }
         }
     }
 
@@ -314,7 +324,6 @@ namespace DORLAVIO.Ctrls
     {
         public CssSliceControl(String text, Int32 x, Int32 y, Int32 width, Int32 height)
         {
-            SetStyle(ControlStyles.SupportsTransparentBackColor, true);
             BackColor = Color.Transparent;
             Text = text;
             SetBounds(x, y, width, height);
