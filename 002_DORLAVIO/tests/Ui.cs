@@ -35,10 +35,13 @@ namespace DORLAVIO.Tests
         {
             Form[] before = Application.OpenForms.Cast<Form>().ToArray();
             var timer = new System.Windows.Forms.Timer { Interval = 50 };
+            DateTime end = DateTime.Now.AddSeconds(10);
             timer.Tick += (s, e) =>
             {
-                Form f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => !before.Contains(x) && x.Visible);
-                if (f != null)
+                Form f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => !before.Contains(x) && x.Visible && x.Modal);
+                if (DateTime.Now > end)
+                    timer.Dispose();
+                else if (f != null)
                 {
                     timer.Dispose();
                     answer(f);
