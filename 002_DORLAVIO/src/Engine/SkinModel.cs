@@ -387,11 +387,29 @@ namespace DORLAVIO.Engine
         }
     }
 
-    public class SkinItemState
+    /// <summary>
+    /// A rectangle of an image with its margins, as states and slices have.
+    /// </summary>
+    public class SkinItemBox
     {
         internal Rectangle bounds;
-        private readonly SkinItemPart owner;
         private readonly SkinMargins margins = new SkinMargins();
+
+        public Rectangle Bounds
+        {
+            get { return bounds; }
+            set { bounds = value; }
+        }
+
+        public SkinMargins Margins
+        {
+            get { return margins; }
+        }
+    }
+
+    public class SkinItemState : SkinItemBox
+    {
+        private readonly SkinItemPart owner;
 
         public SkinItemState(SkinItemPart owner)
         {
@@ -410,25 +428,12 @@ namespace DORLAVIO.Engine
         {
             get { return owner.Image.Name; }
         }
-
-        public Rectangle Bounds
-        {
-            get { return bounds; }
-            set { bounds = value; }
-        }
-
-        public SkinMargins Margins
-        {
-            get { return margins; }
-        }
     }
 
-    public class SkinItemSlice
+    public class SkinItemSlice : SkinItemBox
     {
         internal String id = "";
-        internal Rectangle bounds;
         private readonly SkinItem owner;
-        private readonly SkinMargins margins = new SkinMargins();
 
         public SkinItemSlice(SkinItem owner)
         {
@@ -469,17 +474,6 @@ namespace DORLAVIO.Engine
         public String ImageName
         {
             get { return owner.Image.Name; }
-        }
-
-        public Rectangle Bounds
-        {
-            get { return bounds; }
-            set { bounds = value; }
-        }
-
-        public SkinMargins Margins
-        {
-            get { return margins; }
         }
     }
 }
