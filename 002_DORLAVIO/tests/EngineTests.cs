@@ -160,6 +160,7 @@ namespace DORLAVIO.Tests
             SkinEngine.Clear();
             Assert.Empty(SkinEngine.Files);
             Assert.Empty(SkinEngine.ImageList);
+            Assert.Equal("", SkinEngine.SkinPath);
             Assert.False(SkinEngine.Modified);
             Assert.Equal(SkinNotifyType.snClear, heard.Last().Value);
         }

@@ -174,12 +174,13 @@ namespace DORLAVIO.Engine
         }
 
         /// <summary>
-        /// Drops all files and images; nothing is left to save.
+        /// Drops all files, images and the skin folder; nothing is left to save.
         /// </summary>
         public static void Clear()
         {
             files.Clear();
             imageList.Clear();
+            SkinPath = "";
             Modified = false;
             Notify(skinReader, SkinNotifyType.snClear);
         }
