@@ -87,9 +87,6 @@ namespace DORLAVIO.CSS {
       get { return expression; }
       set { expression = value; }
     }
-    public override string ToString() {
-      return name + ": " + expression + (important ? " !important" : "");
-    }
   }
 
   /// <summary>

@@ -20,9 +20,6 @@ namespace DORLAVIO.Html {
       get { return text; }
       set { text = value; }
     }
-    public override string ToString() {
-      return text;
-    }
   }
 
   public class HtmlAttribute {
@@ -68,9 +65,6 @@ namespace DORLAVIO.Html {
         if (string.Compare (a.Name, attributeName, StringComparison.OrdinalIgnoreCase) == 0)
           return a.Value;
       return null;
-    }
-    public override string ToString() {
-      return "<" + name + ">";
     }
   }
 
