@@ -232,6 +232,10 @@ namespace ZALRELIN.Tests
             string other = Path.Combine(dir, "other.db");
             File.WriteAllText(other, "not a database header at all");
             Assert.True(SqliteHelper.IsEncryptedDB(other, out exists));
+            var header = new byte[64];
+            new byte[] { 0x4A, 0x50, 0x5B, 0x8E, 0x66, 0xD7, 0xFA, 0x2A, 0xF0, 0x4B, 0xC5, 0x66, 0x2D, 0x1E, 0xDD, 0xC0 }.CopyTo(header, 0);
+            File.WriteAllBytes(other, header);
+            Assert.True(SqliteHelper.IsEncryptedDB(other, out exists));
         }
 
         [Fact]

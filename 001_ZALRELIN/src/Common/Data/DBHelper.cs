@@ -914,8 +914,8 @@ namespace ZALRELIN.Common.Data
         }
 
         /// <summary>
-        /// Returns true when the file exists, is longer than 15 bytes, and its first 15 characters
-        /// do not read "SQLite format 3". A missing file, a short file or any read error gives
+        /// Returns true when the file exists, is longer than 15 bytes, and its first 15 bytes, read
+        /// as one character each, do not read "SQLite format 3". A missing file, a short file or any read error gives
         /// false. The exists output is set before any of these checks.
         /// </summary>
         public static bool IsEncryptedDB(string path, out bool exists)
@@ -932,7 +932,7 @@ namespace ZALRELIN.Common.Data
                         // not encrypted.
                         if (fileStream.Length > "SQLite format 3".Length)
                         {
-                            BinaryReader binaryReader = new BinaryReader(fileStream, Encoding.UTF8);
+                            BinaryReader binaryReader = new BinaryReader(fileStream, Encoding.ASCII);
                             char[] chars = binaryReader.ReadChars("SQLite format 3".Length);
                             string str = new string(chars);
                             return !string.Equals(str, "SQLite format 3");
