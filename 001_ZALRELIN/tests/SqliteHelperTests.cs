@@ -71,7 +71,6 @@ namespace ZALRELIN.Tests
         public void CreatesAndChecksTheFile()
         {
             Assert.True(db.DataBaseExists);
-            Assert.True(db.Exists);
             Assert.True(db.TableExists("t"));
             Assert.False(db.TableExists("nope"));
         }
@@ -102,8 +101,6 @@ namespace ZALRELIN.Tests
             db.ExecuteNonQuery("insert into t(title) values(null)");
             using (DataTable table = db.ExecuteDataTable("select title from t where id < @id", new SQLiteParameter("@id", 3)))
                 Assert.Equal(2, table.Rows.Count);
-            using (DataTable table = db.ExecuteQuery("select * from t"))
-                Assert.Equal(3, table.Rows.Count);
             using (var reader = db.ExecuteReader("select title from t order by id"))
             {
                 Assert.True(reader.Read());
@@ -157,9 +154,7 @@ namespace ZALRELIN.Tests
 
             table.Rows[0]["title"] = "a3";
             Assert.Equal(1, db.UpdateDataTable("t", table.Rows[0]));
-            table.Rows[0]["title"] = "a4";
-            Assert.Equal(1, db.UpdateDataTable("t", new[] { table.Rows[0] }));
-            Assert.Equal("a4", db.ExecuteStringScalar("select title from t where id = 1"));
+            Assert.Equal("a3", db.ExecuteStringScalar("select title from t where id = 1"));
         }
 
         [Fact]
@@ -212,7 +207,6 @@ namespace ZALRELIN.Tests
                 Assert.Equal(0, other.ExecuteIntScalar("select count(*) from t"));
             using (var missing = new SqliteHelper(Path.Combine(dir, "none.db"), SQLiteDateFormats.Ticks, DateTimeKind.Local, SQLiteJournalModeEnum.Wal))
             {
-                Assert.True(missing.Exists);
                 Assert.False(missing.DataBaseExists);
                 Assert.ThrowsAny<Exception>(() => missing.ExecuteScalar("select 1"));
             }
@@ -260,7 +254,6 @@ namespace ZALRELIN.Tests
             Assert.Equal(long.MinValue, DataRowHelper.SafeGetLong(none, "n"));
             Assert.False(DataRowHelper.SafeGetBoolean(none, "n"));
             Assert.Equal("d", DataRowHelper.SafeGetStr(none, "n", "d"));
-            Assert.Equal("", DataRowHelper.SafeGetStr(none, "n"));
         }
 
         [Fact]

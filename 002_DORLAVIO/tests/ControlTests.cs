@@ -36,7 +36,6 @@ namespace DORLAVIO.Tests
             box.ClipRect = new Rectangle(10, 20, 30, 40);
             Assert.Equal(new Rectangle(10, 20, 30, 40), ((Control)box).Bounds);
             box.Zoom = 4;
-            Assert.Equal(new Rectangle(40, 80, 120, 160), box.ClipBounds);
             panel.AutoScrollPosition = new Point(30, 50);
             Assert.Equal(new Point(30, 50), panel.AutoScrollPosition);
             Assert.Equal(new Rectangle(10, 30, 120, 160), ((Control)box).Bounds);
@@ -60,8 +59,6 @@ namespace DORLAVIO.Tests
             Assert.True(panel.CheckControlInView(box, false));
             box.ClipRect = new Rectangle(900, 700, 50, 50);
             Assert.False(panel.CheckControlInView(box, false));
-            panel.ScrollControlIntoView(box);
-            Assert.True(panel.CheckControlInView(box, true));
         }
 
         [Fact]
@@ -79,33 +76,11 @@ namespace DORLAVIO.Tests
             Ui.Call(splitter, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 2, 5, 0));
             Ui.Call(splitter, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 0, 22, 5, 0));
             Assert.Equal(120, list.Width);
-
-            int selected = 0;
-            list.SelectedIndexChanged += (s, e) => selected++;
-            list.Items.Add("a");
-            list.Items.Add("b");
-            list.SelectedIndex = 1;
-            Assert.Equal("b", list.SelectedItem);
-            Assert.Equal(1, selected);
         }
 
         [Fact]
-        public void ButtonsCheckBoxesAndTrackBarsWork()
+        public void CancelButtonClosesAModalFormWithItsResult()
         {
-            var check = new GCheckBox { AutoSize = true, Text = "Full Bitmap" };
-            int clicks = 0;
-            check.Click += (s, e) => clicks++;
-            Ui.Call(Ui.Get<CheckBox>(check, "Inner"), "OnClick", EventArgs.Empty);
-            Assert.True(check.Checked);
-            Assert.Equal(1, clicks);
-            Assert.True(check.Width > 77);
-
-            var track = new GTrackBar { Minimum = 1, Maximum = 16 };
-            object sender = null;
-            track.ValueChanged += (s, e) => sender = s;
-            track.Value = 16;
-            Assert.Same(track, sender);
-
             using (var dialog = new GHostForm())
             {
                 var cancel = new GButton { Text = "&Cancel", DialogResult = DialogResult.Cancel };

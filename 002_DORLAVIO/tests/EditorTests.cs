@@ -114,6 +114,7 @@ namespace DORLAVIO.Tests
             Assert.Equal("Renamed", tree.Nodes[0].Nodes[0].Nodes[0].Text);
             Press("btnSave");
             Assert.Contains("Renamed", File.ReadAllText(a));
+            new System.Xml.XmlDocument().Load(a);
             host.Dispose();
             SkinEngine.Clear();
             using (EditorHost again = Start())
@@ -149,9 +150,9 @@ namespace DORLAVIO.Tests
             Ui.Answer(f => Ui.Click(f, "Yes"));
             Press("btnClear");
             Assert.Contains("Changed", File.ReadAllText(a));
-            Press("btnRefresh");
+            SkinEngine.LoadSkin(a);
             Press("refreshToolStripMenuItem");
-            Assert.Empty(tree.Nodes[0].Nodes);
+            Assert.Equal(new[] { "Changed" }, Texts(tree.Nodes[0].Nodes[0]));
         }
 
         [Fact]
@@ -219,11 +220,16 @@ namespace DORLAVIO.Tests
             Ui.Answer(f => Ui.Click(f, "Yes"));
             Menu("deleteToolStripMenuItem", item.Nodes[1]);
             Assert.Equal(new[] { "0" }, SkinEngine.Files[0].Items[0].Slices.Select(s => s.Caption));
+            Assert.Equal(new[] { "Back(0)", "1" }, Texts(item));
             tree.SelectedNode = item.Nodes[0];
             Ui.Answer(f => Ui.Click(f, "Yes"));
             Ui.Call(host.Editor, "tvSkinItems_KeyDown", tree, new KeyEventArgs(Keys.Delete));
             Assert.Empty(SkinEngine.Files[0].Items[0].Parts);
-            Menu("deleteToolStripMenuItem", tree.Nodes[0]);
+            Assert.Equal(new[] { "1" }, Texts(item));
+            bool asked = false;
+            using (Ui.Answer(f => { asked = true; Ui.Click(f, "No"); }))
+                Menu("deleteToolStripMenuItem", tree.Nodes[0]);
+            Assert.False(asked);
             Assert.Single(tree.Nodes);
             Assert.True(SkinEngine.Modified);
         }

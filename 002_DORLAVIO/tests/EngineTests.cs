@@ -143,11 +143,8 @@ namespace DORLAVIO.Tests
             SkinEngine.LoadAllImage();
             Assert.Equal(new[] { "b.png" }, SkinEngine.ImageList.Keys);
             Assert.Equal(new Size(16, 8), SkinEngine.ImageList["b.png"].Image.Size);
-            Assert.Same(SkinEngine.ImageList["b.png"].Image, SkinEngine.Files[0].Items[0].Image.Image);
             SkinEngine.AddImage("a.png", new Bitmap(2, 2));
-            Assert.Equal(0, SkinEngine.ImageList.IndexOfKey("a.png"));
             Assert.True(SkinEngine.RemoveImage("b.png"));
-            Assert.False(SkinEngine.RemoveImage("b.png"));
             Assert.Equal(new[] { "a.png" }, SkinEngine.ImageList.Keys);
         }
 

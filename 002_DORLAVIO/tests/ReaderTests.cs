@@ -1,6 +1,5 @@
 using System.Drawing;
 using System.Linq;
-using System.Xml;
 using DORLAVIO.CSS;
 using DORLAVIO.Html;
 using Xunit;
@@ -14,25 +13,6 @@ namespace DORLAVIO.Tests
         static CSSDocument Css(string text)
         {
             return new CSSParser().ParseText(text);
-        }
-
-        [Fact]
-        public void ReadsAnOverlayPageAsTheSliceEditorDoes()
-        {
-            HtmlNodeCollection styles = new HtmlParser().Parse(OverlayPage).FindByName("style").FindByAttributeNameValue("type", "text/css");
-            var text = (HtmlText)((HtmlElement)styles[0]).Nodes[0];
-            var reader = new XmlTextReader(text.Text, XmlNodeType.Element, null);
-            string css = null;
-            while (reader.Read())
-                if (reader.NodeType == XmlNodeType.Comment)
-                    css = reader.Value;
-            var parser = new CSSParser();
-            parser.ParseText(css);
-            var rules = parser.CSSDocument.RuleSets;
-            Assert.Equal(new[] { "#btnOk", ".bar" }, rules.Select(r => r.Selectors.Single().ToString()));
-            Assert.Equal(new[] { "10", "20", "30", "40", "0", "5", "64", "8" },
-                rules.SelectMany(r => r.Declarations).Select(d => d.Expression.Terms.Single()).Where(t => t.Type == TermType.Number).Select(t => t.Value));
-            Assert.Equal(Unit.PX, rules[0].Declarations[0].Expression.Terms[0].Unit);
         }
 
         [Fact]
@@ -53,8 +33,6 @@ namespace DORLAVIO.Tests
             Assert.Equal("x.png", decs[5].Expression.Terms[0].Value);
             Assert.Equal(TermType.String, decs[6].Expression.Terms[0].Type);
             Assert.Equal("-2.5em/ 3", decs[7].Expression.ToString());
-            Assert.True(decs[7].Important);
-            Assert.False(decs[6].Important);
         }
 
         [Fact]
@@ -120,7 +98,6 @@ namespace DORLAVIO.Tests
             var first = (HtmlElement)ps[0];
             Assert.Equal("one & ", ((HtmlText)first.Nodes[0]).Text);
             Assert.Equal(new[] { "#text", "br", "#text", "img", "p" }, first.Nodes.Select(n => n is HtmlElement ? ((HtmlElement)n).Name : "#text"));
-            Assert.Same(first, ps[1].Parent);
             Assert.Equal("if (a<b) x();", ((HtmlText)((HtmlElement)doc.Nodes[1]).Nodes[0]).Text);
             Assert.Equal("tail", ((HtmlText)doc.Nodes[2]).Text);
             Assert.Single(doc.FindByName("div").FindByAttributeNameValue("id", "A"));

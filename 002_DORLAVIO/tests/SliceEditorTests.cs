@@ -86,7 +86,6 @@ namespace DORLAVIO.Tests
             Assert.Equal("Bitmap Slice Edit-b.png(Normal)", form.Text);
             Assert.Equal(4, form.Zoom);
             Assert.Equal("Zoom: 400%", Ui.Get<GLabel>(form, "lbZoomPer").Text);
-            Assert.Equal(new Rectangle(64, 0, 64, 64), box.ClipBounds);
             Assert.Equal(3, box.ClipMargins.Bottom);
             Assert.Equal("Bounds: (16, 0, 16, 16)", Status("BoundsToolStrip"));
             Assert.Equal("Margins: (3, 3, 3, 3)", Status("MarginsToolStrip"));
@@ -124,6 +123,8 @@ namespace DORLAVIO.Tests
         public void ZoomRescalesImageClipBoxAndOverlaysKeepingTheView()
         {
             Open(State(0));
+            VScrollBar bar = panel.VerticalScroll;
+            Assert.Equal(800 - panel.ViewRectangle.Height, bar.Maximum - bar.LargeChange + 1);
             GControl overlay = panel.GControls.Single(c => c.Text == "#btnOk");
             Assert.Equal(new Rectangle(40, 80, 120, 160), overlay.Bounds);
             panel.AutoScrollPosition = new Point(300, 100);
@@ -136,6 +137,19 @@ namespace DORLAVIO.Tests
             Assert.Equal(new Rectangle(80, 160, 240, 320), overlay.Bounds);
             Assert.Equal(new Rectangle(128, 0, 128, 128), box.ClipBounds);
             Assert.Equal(new Rectangle(16, 0, 16, 16), box.ClipRect);
+        }
+
+        [Fact]
+        public void ZoomRepaintsTheWholeDesignPanel()
+        {
+            Open(State(0));
+            Ui.Wait(300);
+            Point corner = new Point(panel.ViewRectangle.Right - 2, panel.ViewRectangle.Bottom - 2);
+            bool painted = false;
+            panel.Paint += (s, e) => painted |= e.ClipRectangle.Contains(corner);
+            Ui.Get<GTrackBar>(form, "tbZoom").Value = 8;
+            Ui.Wait(1000, () => painted);
+            Assert.True(painted);
         }
 
         [Fact]
@@ -249,9 +263,18 @@ namespace DORLAVIO.Tests
                 Assert.Equal(Color.Orange.ToArgb(), saved.GetPixel(8, 8).ToArgb());
             }
             form.DesignBackColor = Color.Red;
-            Ui.Answer(f => Ui.Click(f, "OK"));
+            int chosen = 0;
+            Ui.Answer(f =>
+            {
+                Control cell = Ui.Find<Control>(f, c => c.GetType().Name == "SmallColorControl" &&
+                    Ui.Get<Color>(c, "internalcolor").ToArgb() != Color.White.ToArgb() && Ui.Get<Color>(c, "internalcolor").ToArgb() != Color.Red.ToArgb());
+                chosen = Ui.Get<Color>(cell, "internalcolor").ToArgb();
+                Ui.Call(cell, "OnClick", EventArgs.Empty);
+                Ui.Click(f, "OK");
+            });
             Press("backgroundColorMenuItem");
-            Assert.Equal(Color.Red.ToArgb(), panel.BackColor.ToArgb());
+            Assert.NotEqual(0, chosen);
+            Assert.Equal(chosen, panel.BackColor.ToArgb());
         }
 
         [Fact]

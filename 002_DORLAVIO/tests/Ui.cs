@@ -31,7 +31,7 @@ namespace DORLAVIO.Tests
         /// <summary>
         /// Runs answer on the next form that shows, once, from the message loop.
         /// </summary>
-        public static void Answer(Action<Form> answer)
+        public static System.Windows.Forms.Timer Answer(Action<Form> answer)
         {
             Form[] before = Application.OpenForms.Cast<Form>().ToArray();
             var timer = new System.Windows.Forms.Timer { Interval = 50 };
@@ -48,6 +48,7 @@ namespace DORLAVIO.Tests
                 }
             };
             timer.Start();
+            return timer;
         }
 
         public static void Click(Control parent, string text)
@@ -71,12 +72,15 @@ namespace DORLAVIO.Tests
         }
 
         /// <summary>
-        /// Answers the next file dialog with these paths and its Open or Save button.
+        /// Answers the next file dialog with these paths and its Open or Save button. Mono's dialog
+        /// makes thumbnails of the folder's images on a thread that waits for the UI thread, so
+        /// closing it before they are made can deadlock; a short wait lets them finish.
         /// </summary>
         public static void ChooseFiles(params string[] paths)
         {
             Answer(f =>
             {
+                Wait(300);
                 ComboBox name = f.Controls.OfType<ComboBox>().Where(c => c.GetType() == typeof(ComboBox)).OrderBy(c => c.Top).First();
                 name.Text = paths.Length == 1 ? paths[0] : string.Join(" ", paths.Select(p => "\"" + p + "\""));
                 Control ok = Find<Button>(f, b => b.Text == "Open" || b.Text == "Save");

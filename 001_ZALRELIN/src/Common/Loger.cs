@@ -5,8 +5,6 @@ namespace ZALRELIN.Common
 {
     public enum LogLevel
     {
-        Info,
-        Warning,
         Error
     }
 

@@ -73,15 +73,10 @@ namespace DORLAVIO.CSS {
 
   public class Declaration {
     string name;
-    bool important;
     Expression expression = new Expression();
     public string Name {
       get { return name; }
       set { name = value; }
-    }
-    public bool Important {
-      get { return important; }
-      set { important = value; }
     }
     public Expression Expression {
       get { return expression; }
@@ -91,15 +86,14 @@ namespace DORLAVIO.CSS {
 
   /// <summary>
   /// Value holds a number's digits with its sign and without its unit, a hex colour's digits
-  /// without '#', a string's text without quotes, a url's address, or a function's name (its
-  /// arguments are in Function). Seperator is the ',' or '/' written before the term, if any.
+  /// without '#', a string's text without quotes, a url's address, or a function's name. Seperator is the ',' or '/' written before the term, if any.
   /// </summary>
   public class Term {
     char? seperator;
     TermType type;
     string value;
-    Unit? unit;
-    Expression function;
+    internal Unit? unit;
+    internal Expression function;
     public char? Seperator {
       get { return seperator; }
       set { seperator = value; }
@@ -111,14 +105,6 @@ namespace DORLAVIO.CSS {
     public string Value {
       get { return value; }
       set { this.value = value; }
-    }
-    public Unit? Unit {
-      get { return unit; }
-      set { unit = value; }
-    }
-    public Expression Function {
-      get { return function; }
-      set { function = value; }
     }
     public override string ToString() {
       switch (type) {
@@ -140,8 +126,7 @@ namespace DORLAVIO.CSS {
   }
 
   /// <summary>
-  /// Reads a style sheet of rule sets. Comments and the "&lt;!--" and "--&gt;" around a style
-  /// sheet are skipped; an at-rule or anything else it cannot read raises FatalError.
+  /// Reads a style sheet of rule sets. Comments are skipped; an at-rule or anything else it cannot read raises FatalError.
   /// </summary>
   public class CSSParser {
     CSSDocument doc = new CSSDocument();
@@ -158,8 +143,6 @@ namespace DORLAVIO.CSS {
       pos = 0;
       while (true) {
         SkipSpace();
-        if (Take ("<!--") || Take ("-->"))
-          continue;
         if (pos >= text.Length)
           break;
         if (Peek == '@')
@@ -303,7 +286,6 @@ namespace DORLAVIO.CSS {
         SkipSpace();
         if (string.Compare (ReadName(), "important", StringComparison.OrdinalIgnoreCase) != 0)
           Fail ("!important expected");
-        dec.Important = true;
       }
       return dec;
     }
@@ -356,13 +338,13 @@ namespace DORLAVIO.CSS {
         t.Value = text.Substring (start, pos - start).TrimStart ('+');
         if (Peek == '%') {
           pos++;
-          t.Unit = CSS.Unit.Percent;
+          t.unit = CSS.Unit.Percent;
         } else if (char.IsLetter (Peek)) {
           string unit = ReadName();
           Unit u;
           if (!Enum.TryParse (unit, true, out u) || u == CSS.Unit.Percent)
             Fail ("unknown unit " + unit);
-          t.Unit = u;
+          t.unit = u;
         }
       } else {
         string name = ReadName();
@@ -380,7 +362,7 @@ namespace DORLAVIO.CSS {
           pos++;
           t.Type = TermType.Function;
           t.Value = name;
-          t.Function = ReadExpression (true);
+          t.function = ReadExpression (true);
           Expect (')');
         }
       }

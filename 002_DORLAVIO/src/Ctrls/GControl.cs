@@ -133,7 +133,12 @@ namespace DORLAVIO.Ctrls
         {
             Inner.Dock = DockStyle.Fill;
             Controls.Add(Inner);
-            Inner.Click += (s, e) => OnClick(e);
+            Inner.Click += new EventHandler(Inner_Click);
+        }
+
+        private void Inner_Click(object sender, EventArgs e)
+        {
+            OnClick(e);
         }
 
         public override String Text
@@ -192,11 +197,13 @@ namespace DORLAVIO.Ctrls
 
         public GTrackBar()
         {
-            Inner.ValueChanged += (s, e) =>
-            {
-                if (ValueChanged != null)
-                    ValueChanged(this, e);
-            };
+            Inner.ValueChanged += new EventHandler(Inner_ValueChanged);
+        }
+
+        private void Inner_ValueChanged(object sender, EventArgs e)
+        {
+            if (ValueChanged != null)
+                ValueChanged(this, e);
         }
 
         public String SkinName { get; set; }
@@ -235,11 +242,13 @@ namespace DORLAVIO.Ctrls
         public GListBox()
         {
             Inner.IntegralHeight = false;
-            Inner.SelectedIndexChanged += (s, e) =>
-            {
-                if (SelectedIndexChanged != null)
-                    SelectedIndexChanged(this, e);
-            };
+            Inner.SelectedIndexChanged += new EventHandler(Inner_SelectedIndexChanged);
+        }
+
+        private void Inner_SelectedIndexChanged(object sender, EventArgs e)
+        {
+            if (SelectedIndexChanged != null)
+                SelectedIndexChanged(this, e);
         }
 
         public String BackgroundSkin { get; set; }

@@ -10,8 +10,7 @@ namespace DORLAVIO.Ctrls
     {
         None = 0,
         Horizontal = 1,
-        Vertical = 2,
-        Both = 3
+        Vertical = 2
     }
 
     /// <summary>
@@ -37,10 +36,18 @@ namespace DORLAVIO.Ctrls
             hBar.Dock = DockStyle.Bottom;
             vBar.Dock = DockStyle.Right;
             hBar.Visible = vBar.Visible = false;
-            hBar.Scroll += (s, e) => AutoScrollPosition = new Point(hBar.Value, scrollPos.Y);
-            vBar.Scroll += (s, e) => AutoScrollPosition = new Point(scrollPos.X, vBar.Value);
+            hBar.Scroll += new ScrollEventHandler(Bar_Scroll);
+            vBar.Scroll += new ScrollEventHandler(Bar_Scroll);
             Controls.Add(hBar);
             Controls.Add(vBar);
+        }
+
+        private void Bar_Scroll(object sender, ScrollEventArgs e)
+        {
+            if (sender == hBar)
+                AutoScrollPosition = new Point(e.NewValue, scrollPos.Y);
+            else
+                AutoScrollPosition = new Point(scrollPos.X, e.NewValue);
         }
 
         public GControlCollection GControls
@@ -71,7 +78,7 @@ namespace DORLAVIO.Ctrls
         }
 
         /// <summary>
-        /// The size of the content; setting it turns AutoScroll on.
+        /// The size of the content; setting it turns AutoScroll on and repaints the content.
         /// </summary>
         public Size AutoScrollMinSize
         {
@@ -81,6 +88,7 @@ namespace DORLAVIO.Ctrls
                 minSize = value;
                 autoScroll = true;
                 UpdateBars();
+                Invalidate();
             }
         }
 
@@ -144,8 +152,11 @@ namespace DORLAVIO.Ctrls
             hBar.Visible = h;
             vBar.Visible = v;
             Rectangle view = ViewRectangle;
-            hBar.Maximum = Math.Max(0, minSize.Width - view.Width) + hBar.LargeChange - 1;
-            vBar.Maximum = Math.Max(0, minSize.Height - view.Height) + vBar.LargeChange - 1;
+            // A page step is the visible size, so the bars reach the content's far edge.
+            hBar.Maximum = Math.Max(0, minSize.Width - 1);
+            vBar.Maximum = Math.Max(0, minSize.Height - 1);
+            hBar.LargeChange = Math.Max(1, view.Width);
+            vBar.LargeChange = Math.Max(1, view.Height);
             AutoScrollPosition = scrollPos;
         }
 
@@ -177,24 +188,12 @@ namespace DORLAVIO.Ctrls
             UpdateBars();
         }
 
-        protected override void OnMouseWheel(MouseEventArgs e)
-        {
-            base.OnMouseWheel(e);
-            Int32 step = e.Delta / 120 * vBar.SmallChange * 3;
-            if ((ModifierKeys & Keys.Shift) != 0)
-                AutoScrollPosition = new Point(scrollPos.X - step, scrollPos.Y);
-            else
-                AutoScrollPosition = new Point(scrollPos.X, scrollPos.Y - step);
-        }
-
         protected override void OnPaint(PaintEventArgs e)
         {
             if (Paint != null)
                 Paint(this, new SkinPaintEventArgs(e.Graphics, e.ClipRectangle));
             if (BorderStyle == BorderStyle.Fixed3D)
                 ControlPaint.DrawBorder3D(e.Graphics, ClientRectangle, Border3DStyle.Sunken);
-            else if (BorderStyle == BorderStyle.FixedSingle)
-                ControlPaint.DrawBorder(e.Graphics, ClientRectangle, ForeColor, ButtonBorderStyle.Solid);
             base.OnPaint(e);
         }
     }

@@ -104,8 +104,7 @@ namespace DORLAVIO.Engine
         }
 
         /// <summary>
-        /// Skin files that SendSkinChanged loads, when they are not loaded yet, before its
-        /// callback runs.
+        /// Skin files the engine loads ahead.
         /// </summary>
         public static List<String> PreloadSkins
         {
@@ -158,14 +157,10 @@ namespace DORLAVIO.Engine
         }
 
         /// <summary>
-        /// Loads the preloaded skins, runs before with src and param, then tells the listeners
-        /// (unless silent) and repaints.
+        /// Runs before with src and param, then tells the listeners (unless silent) and repaints.
         /// </summary>
         public static void SendSkinChanged(BeforeSendChangeEvent before, Object src, Int32 param, Boolean silent)
         {
-            foreach (String fileName in preloadSkins)
-                if (files.Find(f => f.FileName == fileName) == null)
-                    LoadSkin(fileName);
             if (before != null)
                 before(skinReader, src, param);
             if (!silent)

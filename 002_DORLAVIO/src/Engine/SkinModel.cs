@@ -10,7 +10,7 @@ namespace DORLAVIO.Engine
 
     /// <summary>
     /// An image by name. In SkinEngine.ImageList it holds the loaded bitmap; on an item or part it
-    /// names the bitmap the slices are cut from, and Image looks it up in the list.
+    /// names the bitmap the slices are cut from.
     /// </summary>
     [TypeConverter(typeof(ExpandableObjectConverter))]
     public class SkinImage
@@ -37,13 +37,7 @@ namespace DORLAVIO.Engine
         [Browsable(false)]
         public Image Image
         {
-            get
-            {
-                SkinImage loaded;
-                if (image == null && SkinEngine.ImageList.TryGetValue(name, out loaded))
-                    return loaded.image;
-                return image;
-            }
+            get { return image; }
         }
 
         public override String ToString()
@@ -158,7 +152,19 @@ namespace DORLAVIO.Engine
                 items.AddRange(read);
                 return true;
             }
-            catch (Exception e) when (e is XmlException || e is FormatException || e is OverflowException || e is IndexOutOfRangeException)
+            catch (XmlException)
+            {
+                return false;
+            }
+            catch (FormatException)
+            {
+                return false;
+            }
+            catch (OverflowException)
+            {
+                return false;
+            }
+            catch (IndexOutOfRangeException)
             {
                 return false;
             }
@@ -171,7 +177,10 @@ namespace DORLAVIO.Engine
             String[] parts = text.Split(',');
             if (parts.Length != 4)
                 throw new FormatException(text);
-            return Array.ConvertAll(parts, s => Int32.Parse(s.Trim(), CultureInfo.InvariantCulture));
+            Int32[] numbers = new Int32[4];
+            for (Int32 i = 0; i < 4; i++)
+                numbers[i] = Int32.Parse(parts[i].Trim(), CultureInfo.InvariantCulture);
+            return numbers;
         }
 
         private static void ReadBox(XmlElement el, SkinMargins margins, out Rectangle bounds)
@@ -227,7 +236,7 @@ namespace DORLAVIO.Engine
 
         public void Save()
         {
-            File.WriteAllText(fileName, SaveToXml());
+            File.WriteAllText(fileName, SaveToXml(), System.Text.Encoding.Unicode);
         }
 
         public override String ToString()

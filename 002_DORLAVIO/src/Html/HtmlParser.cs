@@ -4,11 +4,6 @@ namespace DORLAVIO.Html {
   using System.Net;
 
   public abstract class HtmlNode {
-    HtmlElement parent;
-    public HtmlElement Parent {
-      get { return parent; }
-      internal set { parent = value; }
-    }
   }
 
   public class HtmlText : HtmlNode {
@@ -18,7 +13,6 @@ namespace DORLAVIO.Html {
     }
     public string Text {
       get { return text; }
-      set { text = value; }
     }
   }
 
@@ -34,7 +28,6 @@ namespace DORLAVIO.Html {
     }
     public string Value {
       get { return value; }
-      set { this.value = value; }
     }
   }
 
@@ -130,12 +123,11 @@ namespace DORLAVIO.Html {
       List<HtmlElement> open = new List<HtmlElement>();
       while (pos < html.Length) {
         HtmlNodeCollection target = open.Count > 0 ? open[open.Count - 1].Nodes : doc.Nodes;
-        HtmlElement current = open.Count > 0 ? open[open.Count - 1] : null;
         int lt = html.IndexOf ('<', pos);
         if (lt < 0)
           lt = html.Length;
         if (lt > pos) {
-          Add (target, current, new HtmlText (WebUtility.HtmlDecode (html.Substring (pos, lt - pos))));
+          target.Add (new HtmlText (WebUtility.HtmlDecode (html.Substring (pos, lt - pos))));
           pos = lt;
           continue;
         }
@@ -155,11 +147,11 @@ namespace DORLAVIO.Html {
         pos++;
         string name = ReadName();
         if (name.Length == 0) {
-          Add (target, current, new HtmlText ("<"));
+          target.Add (new HtmlText ("<"));
           continue;
         }
         HtmlElement el = new HtmlElement (name);
-        Add (target, current, el);
+        target.Add (el);
         bool selfClosed = ReadAttributes (el);
         string lower = name.ToLowerInvariant();
         if (selfClosed || Array.IndexOf (voidElements, lower) >= 0)
@@ -169,7 +161,7 @@ namespace DORLAVIO.Html {
           if (end < 0)
             end = html.Length;
           if (end > pos)
-            Add (el.Nodes, el, new HtmlText (html.Substring (pos, end - pos)));
+            el.Nodes.Add (new HtmlText (html.Substring (pos, end - pos)));
           pos = end;
           if (pos < html.Length)
             SkipTo (">");
@@ -178,11 +170,6 @@ namespace DORLAVIO.Html {
         open.Add (el);
       }
       return doc;
-    }
-
-    static void Add(HtmlNodeCollection target, HtmlElement parent, HtmlNode node) {
-      node.Parent = parent;
-      target.Add (node);
     }
 
     bool Skip(string start, string end) {

@@ -34,7 +34,6 @@ namespace DORLAVIO.SkinEditor
 		public string ItemName
 		{
 			get { return edItemName.Text.Trim(); }
-			set { edItemName.Text = value; }
 		}
 
 		private void btnOk_Click(object sender, EventArgs e)

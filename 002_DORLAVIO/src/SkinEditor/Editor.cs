@@ -754,10 +754,10 @@ namespace DORLAVIO.SkinEditor
         }
 
         /// <summary>
-        /// Level 0 is the root node, so the root can never be deleted. TreeNodeCollection.Remove
-        /// detaches the node from whatever parent it has, so removing through tvSkinItems.Nodes
-        /// also works for nested nodes. The tree node goes first and the model object second. Then
-        /// the UI is refreshed and the engine marked modified.
+        /// Level 0 is the root node, so the root can never be deleted. TreeNode.Remove detaches the
+        /// node from whatever parent it has, so nested nodes leave the tree too. The tree node goes
+        /// first and the model object second. Then the UI is refreshed and the engine marked
+        /// modified.
         /// </summary>
         private void DeleteSelectItem()
         {
@@ -770,7 +770,7 @@ namespace DORLAVIO.SkinEditor
                     if (obj is DORLAVIO.Engine.SkinItemSlice)
                     {
                         SelectNone();
-                        tvSkinItems.Nodes.Remove(node);
+                        node.Remove();
                         ((DORLAVIO.Engine.SkinItemSlice)obj).Owner.Slices.Remove((DORLAVIO.Engine.SkinItemSlice)obj);
                         DORLAVIO.Engine.SkinEngine.RefreshUI();
                         MarkSkinEngineModified();
@@ -778,7 +778,7 @@ namespace DORLAVIO.SkinEditor
                     else if (obj is DORLAVIO.Engine.SkinItemState)
                     {
                         SelectNone();
-                        tvSkinItems.Nodes.Remove(node);
+                        node.Remove();
                         ((DORLAVIO.Engine.SkinItemState)obj).Owner.States.Remove((DORLAVIO.Engine.SkinItemState)obj);
                         DORLAVIO.Engine.SkinEngine.RefreshUI();
                         MarkSkinEngineModified();
@@ -786,7 +786,7 @@ namespace DORLAVIO.SkinEditor
                     else if (obj is DORLAVIO.Engine.SkinItemPart)
                     {
                         SelectNone();
-                        tvSkinItems.Nodes.Remove(node);
+                        node.Remove();
                         ((DORLAVIO.Engine.SkinItemPart)obj).Owner.Parts.Remove((DORLAVIO.Engine.SkinItemPart)obj);
                         DORLAVIO.Engine.SkinEngine.RefreshUI();
                         MarkSkinEngineModified();
@@ -794,7 +794,7 @@ namespace DORLAVIO.SkinEditor
                     else if (obj is DORLAVIO.Engine.SkinItem)
                     {
                         SelectNone();
-                        tvSkinItems.Nodes.Remove(node);
+                        node.Remove();
                         ((DORLAVIO.Engine.SkinItem)obj).Owner.Items.Remove((DORLAVIO.Engine.SkinItem)obj);
                         DORLAVIO.Engine.SkinEngine.RefreshUI();
                         MarkSkinEngineModified();
@@ -802,7 +802,7 @@ namespace DORLAVIO.SkinEditor
                     else if (obj is DORLAVIO.Engine.SkinFile)
                     {
                         SelectNone();
-                        tvSkinItems.Nodes.Remove(node);
+                        node.Remove();
                         DORLAVIO.Engine.SkinEngine.Files.Remove((DORLAVIO.Engine.SkinFile)obj);
                         DORLAVIO.Engine.SkinEngine.RefreshUI();
                         MarkSkinEngineModified();
