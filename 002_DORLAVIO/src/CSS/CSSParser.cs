@@ -86,7 +86,8 @@ namespace DORLAVIO.CSS {
 
   /// <summary>
   /// Value holds a number's digits with its sign and without its unit, a hex colour's digits
-  /// without '#', a string's text without quotes, a url's address, or a function's name. Seperator is the ',' or '/' written before the term, if any.
+  /// without '#', a string's text without quotes, a url's address, or a function's name.
+  /// Seperator is the ',' or '/' written before the term, if any.
   /// </summary>
   public class Term {
     char? seperator;
@@ -126,7 +127,8 @@ namespace DORLAVIO.CSS {
   }
 
   /// <summary>
-  /// Reads a style sheet of rule sets. Comments are skipped; an at-rule or anything else it cannot read raises FatalError.
+  /// Reads a style sheet of rule sets. Comments are skipped; an at-rule or anything else it
+  /// cannot read raises FatalError.
   /// </summary>
   public class CSSParser {
     CSSDocument doc = new CSSDocument();

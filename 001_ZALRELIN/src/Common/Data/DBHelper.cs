@@ -915,8 +915,8 @@ namespace ZALRELIN.Common.Data
 
         /// <summary>
         /// Returns true when the file exists, is longer than 15 bytes, and its first 15 bytes, read
-        /// as one character each, do not read "SQLite format 3". A missing file, a short file or any read error gives
-        /// false. The exists output is set before any of these checks.
+        /// as one character each, do not read "SQLite format 3". A missing file, a short file or
+        /// any read error gives false. The exists output is set before any of these checks.
         /// </summary>
         public static bool IsEncryptedDB(string path, out bool exists)
         {
