@@ -9,6 +9,7 @@ using System.Text;
 using System.Xml.Serialization;
 using Xunit;
 using ZALRELIN.Common.Data;
+using ZALRELIN.Serialization;
 
 namespace ZALRELIN.Tests
 {
@@ -21,6 +22,7 @@ namespace ZALRELIN.Tests
         public Kind kind { get; set; }
         public Kind kindNo;
         public byte[] data;
+        public string text { get; set; }
         [NonSerialized] public string note = "kept";
         public object Sender;
         public void OnDeserialization(object sender) { Sender = sender; }
@@ -91,6 +93,12 @@ namespace ZALRELIN.Tests
             string log = Log(() => Assert.Equal(-1, db.ExecuteNonQuery(new[] { "insert into t(title) values('x')", "insert into nope values(1)" })));
             Assert.Contains("nope", log);
             Assert.Equal(0, db.ExecuteIntScalar("select count(*) from t"));
+
+            Insert("a");
+            var insert = new[] { "insert into t(id) values(@id)" };
+            Log(() => Assert.Equal(-1, db.ExecuteNonQuery(insert, new SQLiteParameter("@id", 1))));
+            Assert.Equal(1, db.ExecuteNonQuery(insert, new SQLiteParameter("@id", 2)));
+            Assert.Equal(1, db.ExecuteNonQuery(insert[0], new SQLiteParameter("@id", 3)));
         }
 
         [Fact]
@@ -136,6 +144,13 @@ namespace ZALRELIN.Tests
             r.id = 2;
             Assert.Equal(1, db.UpdateDataList("t", new[] { r }));
             Assert.Equal("b", db.ExecuteDataItem<Row>("select * from t where id = 2").Name);
+
+            var blobs = new DataTable();
+            blobs.Columns.Add("text", typeof(byte[]));
+            var serializer = new DataSerializer(typeof(Row), blobs);
+            serializer.Serialize(new[] { new Row { text = "é" } });
+            Assert.Equal(Encoding.UTF8.GetBytes("é"), blobs.Rows[0]["text"]);
+            Assert.Equal("é", ((Row)serializer.Deserialize(blobs.Rows[0])).text);
         }
 
         [Fact]
@@ -184,6 +199,11 @@ namespace ZALRELIN.Tests
             using (SQLiteTransaction tx = db.Execute(new[] { "delete from t" }, null))
                 tx.Commit();
             Assert.Equal(0, db.ExecuteIntScalar("select count(*) from t"));
+
+            Insert("a");
+            Assert.ThrowsAny<SQLiteException>(() => db.Execute(new[] { "delete from t", "insert into nope values(1)" }, null));
+            Assert.True(db.ExecuteTransaction(new[] { "insert into t(title) values('b')" }));
+            Assert.Equal(2, db.ExecuteIntScalar("select count(*) from t"));
         }
 
         [Fact]
@@ -198,6 +218,15 @@ namespace ZALRELIN.Tests
                 Assert.Equal("hidden", enc.ExecuteStringScalar("select v from s"));
             using (var enc = new SqliteHelper(file))
                 Assert.Throws<SQLiteException>(() => enc.ExecuteStringScalar("select v from s"));
+
+            string plain = Path.Combine(dir, "t.db");
+            Insert("a");
+            using (var enc = new SqliteHelper(plain, "pw", false))
+                Assert.Equal("a", enc.ExecuteStringScalar("select title from t"));
+            bool exists;
+            Assert.True(SqliteHelper.IsEncryptedDB(plain, out exists));
+            using (var enc = new SqliteHelper(plain, "pw", false))
+                Assert.Equal("a", enc.ExecuteStringScalar("select title from t"));
         }
 
         [Fact]

@@ -77,6 +77,9 @@ namespace DORLAVIO.Tests
             var name = new PropertyValue { Type = CSS.ValueType.Keyword, Value = "rEd" };
             Assert.True(name.IsColor);
             Assert.Equal(Color.Red.ToArgb(), name.ToColor().ToArgb());
+            var hexWord = new PropertyValue { Type = CSS.ValueType.Keyword, Value = "#FF8000" };
+            Assert.True(hexWord.IsColor);
+            Assert.Equal(Color.FromArgb(255, 128, 0), hexWord.ToColor());
             Assert.False(new PropertyValue { Type = CSS.ValueType.Keyword, Value = "12" }.IsColor);
             Assert.False(new PropertyValue { Type = CSS.ValueType.Hex, Value = "#FF80GG" }.IsColor);
             Assert.Equal(Color.FromArgb(0, 0, 0), new PropertyValue { Type = CSS.ValueType.Keyword, Value = "nocolour" }.ToColor());

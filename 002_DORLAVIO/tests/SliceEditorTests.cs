@@ -111,6 +111,11 @@ namespace DORLAVIO.Tests
             Open(item.Parts[1].States[0]);
             Ui.Wait(3000, () => said != null);
             Assert.Equal(Resources.errStrLostGraphic, said);
+            said = null;
+            using (Ui.Answer(f => { said = Ui.Get<string>(f, "msgbox_text"); Ui.Click(f, "OK"); }))
+                Press("btnOk");
+            Assert.Equal("Please choose an image", said);
+            Assert.Equal(DialogResult.None, form.DialogResult);
         }
 
         void Mouse(string what, Point client, MouseButtons button = MouseButtons.Left)

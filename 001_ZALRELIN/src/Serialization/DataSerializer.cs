@@ -197,9 +197,19 @@ namespace ZALRELIN.Serialization
                     propertyInfo = c.Key as PropertyInfo;
                     if (propertyInfo != null)
                     {
-                        // The property value is stored as is, so its type must be accepted by the
+                        // As for fields, a string bound to a binary column is stored as UTF-8.
+                        // Otherwise the value is stored as is, so its type must be accepted by the
                         // column's DataType, or the assignment throws.
-                        row[c.Value] = propertyInfo.GetValue(obj, null);
+                        if (c.Value.DataType == typeof(byte[]) && propertyInfo.PropertyType == typeof(string))
+                        {
+                            value = (string)propertyInfo.GetValue(obj, null);
+                            if (value != null)
+                                row[c.Value] = Encoding.UTF8.GetBytes(value);
+                        }
+                        else
+                        {
+                            row[c.Value] = propertyInfo.GetValue(obj, null);
+                        }
                     }
                 }
             }

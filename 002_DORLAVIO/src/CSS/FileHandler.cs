@@ -73,11 +73,12 @@ namespace DORLAVIO.CSS {
     }
     /// <summary>
     /// Hex values of any other length and unknown names both give black, from the "000000" default.
-    /// For example, "#FF8000" gives R 255, G 128, B 0.
+    /// For example, "#FF8000" gives R 255, G 128, B 0. A keyword starting with '#' is read as hex,
+    /// as IsColor takes it.
     /// </summary>
     public System.Drawing.Color ToColor() {
       string hex = "000000";
-      if (this.type == ValueType.Hex) {
+      if (this.type == ValueType.Hex || (type == ValueType.Keyword && value.StartsWith ("#"))) {
         // note: 3 characters are not currently handled.
         // eg: #FFFFFF
         if (value.Length == 7 && value.StartsWith ("#"))

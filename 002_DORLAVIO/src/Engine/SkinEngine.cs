@@ -134,10 +134,19 @@ namespace DORLAVIO.Engine
             return notifications.Count - 1;
         }
 
+        /// <summary>
+        /// Empties the slot RegisterNotification gave, so the other indexes stay valid.
+        /// </summary>
+        public static void UnregisterNotification(Int32 index)
+        {
+            notifications[index] = null;
+        }
+
         internal static void Notify(Object sender, SkinNotifyType notifyType)
         {
             foreach (SkinNotifyEvent notification in notifications.ToArray())
-                notification(sender, notifyType);
+                if (notification != null)
+                    notification(sender, notifyType);
         }
 
         /// <summary>

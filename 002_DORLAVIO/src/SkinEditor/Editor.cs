@@ -1146,6 +1146,7 @@ namespace DORLAVIO.SkinEditor
 		{
 			if( disposing )
 			{
+				DORLAVIO.Engine.SkinEngine.UnregisterNotification(skinNotiIdx);
 				if (components != null) 
 				{
 					components.Dispose();

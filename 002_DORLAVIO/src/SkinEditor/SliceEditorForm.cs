@@ -891,8 +891,8 @@ namespace DORLAVIO.SkinEditor
 
         public void SaveToState(SkinItemState Dest)
         {
-            // With Full Bitmap checked the whole image is stored as the bounds; the check also
-            // needs an image, so without one the editor's rectangle is used.
+            // With Full Bitmap checked the whole image is stored as the bounds, with no margins;
+            // the check also needs an image, so without one the editor's rectangle is used.
             if (cbFullBmp.Checked && designImage != null)
             {
                 Dest.Bounds = new Rectangle(0, 0, designImage.Width, designImage.Height);
@@ -901,9 +901,8 @@ namespace DORLAVIO.SkinEditor
             else
             {
                 Dest.Bounds = sliceEditor.ClipRect;
+                Dest.Margins.Assign(sliceEditor.ClipMargins);
             }
-
-            Dest.Margins.Assign(sliceEditor.ClipMargins);
 
             // 如果图片名字有改变，则应用之
             if (String.IsNullOrEmpty(newImageName) == false && newImageName != imageName)
@@ -945,9 +944,8 @@ namespace DORLAVIO.SkinEditor
             else
             {
                 Dest.Bounds = sliceEditor.ClipRect;
+                Dest.Margins.Assign(sliceEditor.ClipMargins);
             }
-
-            Dest.Margins.Assign(sliceEditor.ClipMargins);
 
             // 如果图片名字有改变，则应用之
             if (String.IsNullOrEmpty(newImageName) == false && newImageName != imageName)
@@ -1242,7 +1240,7 @@ namespace DORLAVIO.SkinEditor
         {
             if (String.IsNullOrEmpty(newImageName))
             {
-                throw new Exception("Please choose an image");
+                MessageBox.Show("Please choose an image");
             }
             else
             {
@@ -1518,8 +1516,8 @@ namespace DORLAVIO.SkinEditor
             {
                 if (designImage != null)
                 {
-                    if ((sliceEditor.Left > designImage.Width)
-                        || (sliceEditor.Top > designImage.Height)
+                    if ((sliceEditor.ClipRect.Left > designImage.Width)
+                        || (sliceEditor.ClipRect.Top > designImage.Height)
                         )
                         sliceEditor.ResizeBounds(autoScrollSize.X, autoScrollSize.Y, sliceEditor.Width, sliceEditor.Height);
                 }
@@ -1580,28 +1578,32 @@ namespace DORLAVIO.SkinEditor
 
         private void miSaveClipToFile_Click(object sender, EventArgs e)
         {
-            SaveFileDialog sfd = new SaveFileDialog();
-            sfd.InitialDirectory = SkinEngine.SkinPath;
-            sfd.FileName = imageName;
-            sfd.DefaultExt = ".png";
-            sfd.Filter = "PNG Image file|*.png";
-            if (sfd.ShowDialog(this) == DialogResult.OK)
+            using (SaveFileDialog sfd = new SaveFileDialog())
             {
-                Rectangle r = sliceEditor.ClipRect;
-                Image img = DesignImage;
-                // Nothing is written when there is no image or the clip rectangle is empty.
-                if (img != null && r.Width > 0 && r.Height > 0)
+                sfd.InitialDirectory = SkinEngine.SkinPath;
+                sfd.FileName = imageName;
+                sfd.DefaultExt = ".png";
+                sfd.Filter = "PNG Image file|*.png";
+                if (sfd.ShowDialog(this) == DialogResult.OK)
                 {
-                    // The clip is copied 1:1 from the unzoomed image into a transparent 32-bit
-                    // ARGB bitmap, so any part of the rectangle outside the image stays
-                    // transparent.
-                    Bitmap bmp = new Bitmap(r.Width, r.Height, PixelFormat.Format32bppArgb);
-                    Graphics g = Graphics.FromImage(bmp);
-                    g.Clear(Color.Transparent);
-                    g.DrawImage(img, new Rectangle(0, 0, r.Width, r.Height), r, GraphicsUnit.Pixel);
-                    g.Dispose();
-                    bmp.Save(sfd.FileName, System.Drawing.Imaging.ImageFormat.Png);
-                    bmp.Dispose();
+                    Rectangle r = sliceEditor.ClipRect;
+                    Image img = DesignImage;
+                    // Nothing is written when there is no image or the clip rectangle is empty.
+                    if (img != null && r.Width > 0 && r.Height > 0)
+                    {
+                        // The clip is copied 1:1 from the unzoomed image into a transparent 32-bit
+                        // ARGB bitmap, so any part of the rectangle outside the image stays
+                        // transparent.
+                        using (Bitmap bmp = new Bitmap(r.Width, r.Height, PixelFormat.Format32bppArgb))
+                        {
+                            using (Graphics g = Graphics.FromImage(bmp))
+                            {
+                                g.Clear(Color.Transparent);
+                                g.DrawImage(img, new Rectangle(0, 0, r.Width, r.Height), r, GraphicsUnit.Pixel);
+                            }
+                            bmp.Save(sfd.FileName, System.Drawing.Imaging.ImageFormat.Png);
+                        }
+                    }
                 }
             }
         }

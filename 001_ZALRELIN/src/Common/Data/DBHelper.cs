@@ -70,10 +70,19 @@ namespace ZALRELIN.Common.Data
             }
             /// <summary>
             /// A null array keeps the parameters from the previous call with the same text. Only a
-            /// non-null array, even an empty one, replaces them.
+            /// non-null array, even an empty one, replaces them. The statement is reset first, as
+            /// one that failed last time takes no new values; the reset rethrows that old error,
+            /// which is dropped.
             /// </summary>
             public void UpdateParameters(params SQLiteParameter[] p)
             {
+                try
+                {
+                    Command.Reset();
+                }
+                catch (SQLiteException)
+                {
+                }
                 if (p != null)
                 {
                     Command.Parameters.Clear();
@@ -133,16 +142,16 @@ namespace ZALRELIN.Common.Data
             {
                 try
                 {
-                    // A missing or plain-header file gets an empty password, so the connection
-                    // string carries Password only when the header looks encrypted.
+                    // A missing file gets an empty password, and the connection string carries
+                    // Password only when the header looks encrypted; a plain file is encrypted below.
                     bool flag = IsEncryptedDB(src, out exists);
-                    if (!flag || !exists)
+                    if (!exists)
                     {
                         password = string.Empty;
                     }
                     SQLiteConnectionStringBuilder sQLiteConnectionStringBuilder = new SQLiteConnectionStringBuilder();
                     sQLiteConnectionStringBuilder.DataSource = src;
-                    if (!string.IsNullOrEmpty(password))
+                    if (flag && !string.IsNullOrEmpty(password))
                     {
                         sQLiteConnectionStringBuilder.Password = password;
                     }
@@ -150,8 +159,8 @@ namespace ZALRELIN.Common.Data
                     connection = new SQLiteConnection(sQLiteConnectionStringBuilder.ToString());
                     if (exists && !flag && !string.IsNullOrEmpty(password))
                     {
-                        connection.Close();
-                        connection = OpenAndSetPassword(src, password, pooling);
+                        connection.Open();
+                        connection.ChangePassword(password);
                     }
                 }
                 catch (SQLiteException ex)
@@ -576,8 +585,14 @@ namespace ZALRELIN.Common.Data
                         // The transaction is attached only while the command runs. The cached
                         // command must not keep a reference to it once the batch ends.
                         command.Transaction = trans;
-                        retVal += command.ExecuteNonQuery();
-                        command.Transaction = null;
+                        try
+                        {
+                            retVal += command.ExecuteNonQuery();
+                        }
+                        finally
+                        {
+                            command.Transaction = null;
+                        }
                     }
                     trans.Commit();
                 }
@@ -798,8 +813,8 @@ namespace ZALRELIN.Common.Data
         }
         /// <summary>
         /// Runs the commands inside a transaction and returns that transaction still open. The
-        /// caller must commit or roll it back, and must dispose it. A failing command throws with
-        /// the transaction still open. Returns null for a null cmdArray.
+        /// caller must commit or roll it back, and must dispose it. A failing command rolls back
+        /// and disposes the transaction, then throws. Returns null for a null cmdArray.
         /// </summary>
         public SQLiteTransaction Execute(string[] cmdArray, SQLiteParameter[][] ps)
         {
@@ -817,18 +832,27 @@ namespace ZALRELIN.Common.Data
                         connection.Open();
                     }
                     SQLiteTransaction sQLiteTransaction = connection.BeginTransaction();
-                    for (int i = 0; i < cmdArray.Length; i++)
+                    try
                     {
-                        SQLiteCommand command;
-                        if (ps == null)
+                        for (int i = 0; i < cmdArray.Length; i++)
                         {
-                            command = GetCommand(cmdArray[i], null);
+                            SQLiteCommand command;
+                            if (ps == null)
+                            {
+                                command = GetCommand(cmdArray[i], null);
+                            }
+                            else
+                            {
+                                command = GetCommand(cmdArray[i], ps[i]);
+                            }
+                            command.ExecuteNonQuery();
                         }
-                        else
-                        {
-                            command = GetCommand(cmdArray[i], ps[i]);
-                        }
-                        command.ExecuteNonQuery();
+                    }
+                    catch
+                    {
+                        sQLiteTransaction.Rollback();
+                        sQLiteTransaction.Dispose();
+                        throw;
                     }
                     result = sQLiteTransaction;
                 }
