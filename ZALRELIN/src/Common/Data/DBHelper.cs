@@ -137,27 +137,27 @@ namespace ZALRELIN.Common.Data
         /// </summary>
         public SqliteHelper(string src, string password, bool pooling)
         {
-            int num = 2;
-            for (int i = 0; i < num; i++)
+            int attempts = 2;
+            for (int i = 0; i < attempts; i++)
             {
                 try
                 {
                     // A missing file gets an empty password, and the connection string carries
                     // Password only when the header looks encrypted; a plain file is encrypted below.
-                    bool flag = IsEncryptedDB(src, out exists);
+                    bool encrypted = IsEncryptedDB(src, out exists);
                     if (!exists)
                     {
                         password = string.Empty;
                     }
-                    SQLiteConnectionStringBuilder sQLiteConnectionStringBuilder = new SQLiteConnectionStringBuilder();
-                    sQLiteConnectionStringBuilder.DataSource = src;
-                    if (flag && !string.IsNullOrEmpty(password))
+                    SQLiteConnectionStringBuilder builder = new SQLiteConnectionStringBuilder();
+                    builder.DataSource = src;
+                    if (encrypted && !string.IsNullOrEmpty(password))
                     {
-                        sQLiteConnectionStringBuilder.Password = password;
+                        builder.Password = password;
                     }
-                    sQLiteConnectionStringBuilder.Pooling = pooling;
-                    connection = new SQLiteConnection(sQLiteConnectionStringBuilder.ToString());
-                    if (exists && !flag && !string.IsNullOrEmpty(password))
+                    builder.Pooling = pooling;
+                    connection = new SQLiteConnection(builder.ToString());
+                    if (exists && !encrypted && !string.IsNullOrEmpty(password))
                     {
                         connection.Open();
                         connection.ChangePassword(password);
@@ -182,7 +182,7 @@ namespace ZALRELIN.Common.Data
                 }
                 catch (Exception)
                 {
-                    if (i >= num - 1)
+                    if (i >= attempts - 1)
                     {
                         throw;
                     }
@@ -198,14 +198,14 @@ namespace ZALRELIN.Common.Data
         /// </summary>
         static SQLiteConnection OpenAndSetPassword(string src, string password, bool pooling)
         {
-            SQLiteConnectionStringBuilder sQLiteConnectionStringBuilder = new SQLiteConnectionStringBuilder();
-            sQLiteConnectionStringBuilder.DataSource = src;
+            SQLiteConnectionStringBuilder builder = new SQLiteConnectionStringBuilder();
+            builder.DataSource = src;
             if (!string.IsNullOrEmpty(password))
             {
-                sQLiteConnectionStringBuilder.Password = password;
+                builder.Password = password;
             }
-            sQLiteConnectionStringBuilder.Pooling = pooling;
-            var conn = new SQLiteConnection(sQLiteConnectionStringBuilder.ToString());
+            builder.Pooling = pooling;
+            var conn = new SQLiteConnection(builder.ToString());
             conn.Open();
             conn.ChangePassword(password);
             return conn;
@@ -223,14 +223,14 @@ namespace ZALRELIN.Common.Data
         public SqliteHelper(string src, SQLiteDateFormats dateTimeFormat, DateTimeKind dateTimeKind,SQLiteJournalModeEnum journalMode)
         {
             exists = true;
-            SQLiteConnectionStringBuilder connectionString = new SQLiteConnectionStringBuilder();
-            connectionString.DataSource = src;
-            connectionString.Pooling = false;
-            connectionString.FailIfMissing = true;
-            connectionString.DateTimeFormat = dateTimeFormat;
-            connectionString.DateTimeKind = dateTimeKind;
-            connectionString.JournalMode = journalMode;
-            connection = new SQLiteConnection(connectionString.ToString());
+            SQLiteConnectionStringBuilder builder = new SQLiteConnectionStringBuilder();
+            builder.DataSource = src;
+            builder.Pooling = false;
+            builder.FailIfMissing = true;
+            builder.DateTimeFormat = dateTimeFormat;
+            builder.DateTimeKind = dateTimeKind;
+            builder.JournalMode = journalMode;
+            connection = new SQLiteConnection(builder.ToString());
         }
         /// <summary>
         /// The helper takes ownership of the connection: Dispose closes and disposes it.
@@ -310,13 +310,11 @@ namespace ZALRELIN.Common.Data
         /// </summary>
         public DataTable ExecuteDataTable(string cmdText, params SQLiteParameter[] p)
         {
-            DataTable result;
             lock (this)
             {
                 CommandDataAdapter dataAdapter = GetDataAdapter(cmdText, p);
-                result = dataAdapter.FillTable();
+                return dataAdapter.FillTable();
             }
-            return result;
         }
         public DataTable ExecuteDataTable(string cmdText)
         {
@@ -328,20 +326,18 @@ namespace ZALRELIN.Common.Data
         /// </summary>
         public List<T> ExecuteDataList<T>(string cmdText, params SQLiteParameter[] p)
         {
-            List<T> result;
             using (DataTable dt = ExecuteDataTable(cmdText, p))
             {
                 if (dt != null)
                 {
                     DataSerializer dataSerializer = new DataSerializer(typeof(T), dt);
-                    result = dataSerializer.Deserialize<T>();
+                    return dataSerializer.Deserialize<T>();
                 }
                 else
                 {
-                    result = null;
+                    return null;
                 }
             }
-            return result;
         }
         public List<T> ExecuteDataList<T>(string cmdText)
         {
@@ -353,16 +349,14 @@ namespace ZALRELIN.Common.Data
         public T ExecuteDataItem<T>(string cmdText, params SQLiteParameter[] p)
         {
             List<T> list = ExecuteDataList<T>(cmdText, p);
-            T result;
             if (list != null && list.Count > 0)
             {
-                result = list[0];
+                return list[0];
             }
             else
             {
-                result = default(T);
+                return default(T);
             }
-            return result;
         }
         public T ExecuteDataItem<T>(string cmdText)
         {
@@ -381,7 +375,7 @@ namespace ZALRELIN.Common.Data
                 {
                     foreach (DataRow dataRow in dataTable.Rows)
                     {
-                        list.Add((T)((object)dataRow[0]));
+                        list.Add((T)dataRow[0]);
                     }
                 }
             }
@@ -394,14 +388,14 @@ namespace ZALRELIN.Common.Data
         public List<object> ExecuteValueList(string cmdText, params SQLiteParameter[] p)
         {
             List<object> list = new List<object>();
-            using (SQLiteDataReader sQLiteDataReader = ExecuteReader(cmdText, p))
+            using (SQLiteDataReader reader = ExecuteReader(cmdText, p))
             {
-                while (sQLiteDataReader.Read())
+                while (reader.Read())
                 {
                     object item = null;
-                    if (!sQLiteDataReader.IsDBNull(0))
+                    if (!reader.IsDBNull(0))
                     {
-                        item = sQLiteDataReader.GetValue(0);
+                        item = reader.GetValue(0);
                     }
                     list.Add(item);
                 }
@@ -415,14 +409,14 @@ namespace ZALRELIN.Common.Data
         public List<string> ExecuteStringList(string cmdText, params SQLiteParameter[] p)
         {
             List<string> list = new List<string>();
-            using (SQLiteDataReader sQLiteDataReader = ExecuteReader(cmdText, p))
+            using (SQLiteDataReader reader = ExecuteReader(cmdText, p))
             {
-                while (sQLiteDataReader.Read())
+                while (reader.Read())
                 {
                     string item = null;
-                    if (!sQLiteDataReader.IsDBNull(0))
+                    if (!reader.IsDBNull(0))
                     {
-                        item = Convert.ToString(sQLiteDataReader.GetValue(0));
+                        item = Convert.ToString(reader.GetValue(0));
                     }
                     list.Add(item);
                 }
@@ -553,13 +547,11 @@ namespace ZALRELIN.Common.Data
         }
         public int ExecuteNonQuery(string cmdText, params SQLiteParameter[] p)
         {
-            int result;
             lock (this)
             {
                 SQLiteCommand command = GetCommand(cmdText, p);
-                result = command.ExecuteNonQuery();
+                return command.ExecuteNonQuery();
             }
-            return result;
         }
         /// <summary>
         /// The same parameter array is bound to every command in the batch. Returns the total rows
@@ -568,7 +560,6 @@ namespace ZALRELIN.Common.Data
         /// </summary>
         public int ExecuteNonQuery(string[] cmdTexts, params SQLiteParameter[] p)
         {
-            int result;
             lock (this)
             {
                 int retVal = 0;
@@ -606,9 +597,8 @@ namespace ZALRELIN.Common.Data
                 {
                     trans.Dispose();
                 }
-                result = retVal;
+                return retVal;
             }
-            return result;
         }
 
         public DataTable ExecuteQuery(string sql)
@@ -634,34 +624,30 @@ namespace ZALRELIN.Common.Data
         /// </summary>
         public SQLiteDataReader ExecuteReader(string cmdText, params SQLiteParameter[] p)
         {
-            SQLiteDataReader result;
             lock (this)
             {
                 SQLiteCommand command = GetCommand(cmdText, p);
-                result = command.ExecuteReader(CommandBehavior.Default);
+                return command.ExecuteReader(CommandBehavior.Default);
             }
-            return result;
         }
         /// <summary>
         /// DBNull is turned into null, so callers never see DBNull from here.
         /// </summary>
         public object ExecuteScalar(string cmdText, params SQLiteParameter[] p)
         {
-            object result;
             lock (this)
             {
                 SQLiteCommand command = GetCommand(cmdText, p);
                 object obj = command.ExecuteScalar();
                 if (obj is DBNull)
                 {
-                    result = null;
+                    return null;
                 }
                 else
                 {
-                    result = obj;
+                    return obj;
                 }
             }
-            return result;
         }
         public object ExecuteScalar(string cmdText)
         {
@@ -672,34 +658,30 @@ namespace ZALRELIN.Common.Data
         /// </summary>
         public int ExecuteIntScalar(string cmdText, params SQLiteParameter[] p)
         {
-            int result;
             object obj = ExecuteScalar(cmdText, p);
             if (obj is DBNull)
             {
-                result = 0;
+                return 0;
             }
             else
             {
-                result = Convert.ToInt32(obj);
+                return Convert.ToInt32(obj);
             }
-            return result;
         }
         /// <summary>
         /// NULL or no row gives 0.
         /// </summary>
         public long ExecuteInt64Scalar(string cmdText)
         {
-            long result;
             object obj = ExecuteScalar(cmdText, null);
             if (obj is DBNull)
             {
-                result = 0L;
+                return 0L;
             }
             else
             {
-                result = Convert.ToInt64(obj);
+                return Convert.ToInt64(obj);
             }
-            return result;
         }
         public string ExecuteStringScalar(string cmdText)
         {
@@ -710,17 +692,15 @@ namespace ZALRELIN.Common.Data
         /// </summary>
         public string ExecuteStringScalar(string cmdText, params SQLiteParameter[] p)
         {
-            string result;
             object obj = ExecuteScalar(cmdText, p);
             if (obj is DBNull)
             {
-                result = string.Empty;
+                return string.Empty;
             }
             else
             {
-                result = Convert.ToString(obj);
+                return Convert.ToString(obj);
             }
-            return result;
         }
         /// <summary>
         /// Checks the file named in the connection string. Any parse error counts as "does not
@@ -730,17 +710,15 @@ namespace ZALRELIN.Common.Data
         {
             get
             {
-                bool result;
                 try
                 {
                     string dataSource = new SQLiteConnectionStringBuilder(connection.ConnectionString).DataSource;
-                    result = File.Exists(dataSource);
+                    return File.Exists(dataSource);
                 }
                 catch
                 {
-                    result = false;
+                    return false;
                 }
-                return result;
             }
         }
         /// <summary>
@@ -766,10 +744,9 @@ namespace ZALRELIN.Common.Data
         /// </summary>
         public bool ExecuteTransaction(string[] cmdArray, SQLiteParameter[][] ps)
         {
-            bool result;
             if (cmdArray == null)
             {
-                result = false;
+                return false;
             }
             else
             {
@@ -779,7 +756,7 @@ namespace ZALRELIN.Common.Data
                     {
                         connection.Open();
                     }
-                    SQLiteTransaction sQLiteTransaction = connection.BeginTransaction();
+                    SQLiteTransaction transaction = connection.BeginTransaction();
                     try
                     {
                         for (int i = 0; i < cmdArray.Length; i++)
@@ -795,21 +772,20 @@ namespace ZALRELIN.Common.Data
                             }
                             command.ExecuteNonQuery();
                         }
-                        sQLiteTransaction.Commit();
-                        result = true;
+                        transaction.Commit();
+                        return true;
                     }
                     catch
                     {
-                        sQLiteTransaction.Rollback();
-                        result = false;
+                        transaction.Rollback();
+                        return false;
                     }
                     finally
                     {
-                        sQLiteTransaction.Dispose();
+                        transaction.Dispose();
                     }
                 }
             }
-            return result;
         }
         /// <summary>
         /// Runs the commands inside a transaction and returns that transaction still open. The
@@ -818,10 +794,9 @@ namespace ZALRELIN.Common.Data
         /// </summary>
         public SQLiteTransaction Execute(string[] cmdArray, SQLiteParameter[][] ps)
         {
-            SQLiteTransaction result;
             if (cmdArray == null)
             {
-                result = null;
+                return null;
             }
             else
             {
@@ -831,7 +806,7 @@ namespace ZALRELIN.Common.Data
                     {
                         connection.Open();
                     }
-                    SQLiteTransaction sQLiteTransaction = connection.BeginTransaction();
+                    SQLiteTransaction transaction = connection.BeginTransaction();
                     try
                     {
                         for (int i = 0; i < cmdArray.Length; i++)
@@ -850,14 +825,13 @@ namespace ZALRELIN.Common.Data
                     }
                     catch
                     {
-                        sQLiteTransaction.Rollback();
-                        sQLiteTransaction.Dispose();
+                        transaction.Rollback();
+                        transaction.Dispose();
                         throw;
                     }
-                    result = sQLiteTransaction;
+                    return transaction;
                 }
             }
-            return result;
         }
         /// <summary>
         /// Dispose(false) releases nothing. Managed objects are left to their own finalizers.
@@ -958,8 +932,7 @@ namespace ZALRELIN.Common.Data
                         {
                             BinaryReader binaryReader = new BinaryReader(fileStream, Encoding.ASCII);
                             char[] chars = binaryReader.ReadChars("SQLite format 3".Length);
-                            string str = new string(chars);
-                            return !string.Equals(str, "SQLite format 3");
+                            return !string.Equals(new string(chars), "SQLite format 3");
                         }
                     }
                 }
