@@ -513,7 +513,7 @@ namespace DORLAVIO.SkinEditor
                     // scroll position.
                     Point lastAutoScrollPos = DesignPanel.AutoScrollPosition;
                     /// 因为SetBounds会破坏滚动位置，所以先保存是否是缩放状态
-                    Boolean v = DesignPanel.CheckControlInView(sliceEditor, true);
+                    Boolean clipBoxInView = DesignPanel.CheckControlInView(sliceEditor, true);
                     double old = zoom;
                     zoom = value;
                     // zoom is already stored above, so when this assignment raises
@@ -528,7 +528,7 @@ namespace DORLAVIO.SkinEditor
                     // When the clip box was not fully in view, the old scroll offset is scaled by
                     // value/old so the same image point stays at the corner; for example, an
                     // offset of 120 at zoom 2 becomes 240 at zoom 4.
-                    if (!v)
+                    if (!clipBoxInView)
                     {
                         lastAutoScrollPos.X = (int)Math.Round(lastAutoScrollPos.X * value / old);
                         lastAutoScrollPos.Y = (int)Math.Round(lastAutoScrollPos.Y * value / old);
@@ -575,8 +575,8 @@ namespace DORLAVIO.SkinEditor
                 {
                     Point p = DesignPanel.AutoScrollPosition;
                     return new Rectangle(-p.X, -p.Y,
-                        (int)Math.Round((designImage.Width * Zoom)),
-                        (int)Math.Round((designImage.Height * Zoom)));
+                        (int)Math.Round(designImage.Width * Zoom),
+                        (int)Math.Round(designImage.Height * Zoom));
                 }
                 return Rectangle.Empty;
             }
@@ -641,10 +641,10 @@ namespace DORLAVIO.SkinEditor
                     if (c is CssSliceControl)
                     {
                         R = c.Bounds;
-                        R.X = (int)Math.Round((double)(R.X * rate));
-                        R.Y = (int)Math.Round((double)(R.Y * rate));
-                        R.Width = (int)Math.Round((double)(R.Width * rate));
-                        R.Height = (int)Math.Round((double)(R.Height * rate));
+                        R.X = (int)Math.Round(R.X * rate);
+                        R.Y = (int)Math.Round(R.Y * rate);
+                        R.Width = (int)Math.Round(R.Width * rate);
+                        R.Height = (int)Math.Round(R.Height * rate);
                         c.Bounds = R;
                     }
                 }
@@ -700,15 +700,15 @@ namespace DORLAVIO.SkinEditor
                         // The style text is read as an XML fragment and only comment nodes are
                         // kept, so the CSS must sit inside <!-- -->; when there are several
                         // comments the last one wins.
-                        XmlTextReader readerB = new XmlTextReader(ht.Text,
+                        XmlTextReader reader = new XmlTextReader(ht.Text,
                             XmlNodeType.Element, null);
-                        readerB.XmlResolver = null;
-                        while (readerB.Read())
+                        reader.XmlResolver = null;
+                        while (reader.Read())
                         {
-                            switch (readerB.NodeType)
+                            switch (reader.NodeType)
                             {
                                 case XmlNodeType.Comment:
-                                    css = readerB.Value;
+                                    css = reader.Value;
                                     break;
                             }
                         }
@@ -875,10 +875,10 @@ namespace DORLAVIO.SkinEditor
             sourceState = Source;
             imageName = Source.ImageName;
             newImageName = imageName;
-            SkinItemPart SkP = sourceState.Owner;
-            if (SkP == null)
+            SkinItemPart part = sourceState.Owner;
+            if (part == null)
                 return;
-            Int32 curStateNo = SkP.States.IndexOf(sourceState);
+            Int32 curStateNo = part.States.IndexOf(sourceState);
             this.Text = saveCaption + "-" + Source.ImageName + "(" + curStateText(curStateNo) + ")";
             RefreshImageList();
             LoadDesignImage();
@@ -1029,8 +1029,8 @@ namespace DORLAVIO.SkinEditor
                 {
                     // The scroll range is the image size times zoom; for example, 300×200 at zoom
                     // 4 gives 1200×800.
-                    w = (int)Math.Round((double)designImage.Width * zoom);
-                    h = (int)Math.Round((double)designImage.Height * zoom);
+                    w = (int)Math.Round(designImage.Width * zoom);
+                    h = (int)Math.Round(designImage.Height * zoom);
                 }
                 else
                 {
@@ -1257,7 +1257,7 @@ namespace DORLAVIO.SkinEditor
 
                 this.DialogResult = DialogResult.OK;
                 Close();
-            };
+            }
         }
 
         /// <summary>
@@ -1265,8 +1265,8 @@ namespace DORLAVIO.SkinEditor
         /// </summary>
         private void btnPreState_Click(object sender, EventArgs e)
         {
-            Boolean alt = (Control.ModifierKeys & Keys.Control) != 0;
-            Boolean ctrl = (Control.ModifierKeys & Keys.Alt) != 0;
+            Boolean ctrl = (Control.ModifierKeys & Keys.Control) != 0;
+            Boolean alt = (Control.ModifierKeys & Keys.Alt) != 0;
             /// 是状态图片类
             if (sourceState != null)
             {
@@ -1289,9 +1289,9 @@ namespace DORLAVIO.SkinEditor
                     // its size and steps one width left; for example, (64, 0, 32, 32) becomes (32,
                     // 0, 32, 32). With Control and Alt held it steps one height up instead. The
                     // current margins are kept in this case.
-                    if (alt == true || r1.IsEmpty == true)          // 上一个区域为空
+                    if (ctrl || r1.IsEmpty)          // 上一个区域为空
                     {
-                        if (alt == true && ctrl != false)
+                        if (ctrl && alt)
                         { R.Offset(0, -R.Height); }
                         else
                         { R.Offset(-R.Width, 0); }
@@ -1313,8 +1313,8 @@ namespace DORLAVIO.SkinEditor
                 // 不是第一个
                 if (sourceSlice != null)
                 {
-                    SkinItem SP = sourceSlice.Owner;
-                    if (SP == null)
+                    SkinItem item = sourceSlice.Owner;
+                    if (item == null)
                         return;
                     Int32 curSlice = sourceSlice.Index;
                     if (curSlice > 0)
@@ -1322,13 +1322,13 @@ namespace DORLAVIO.SkinEditor
                         Rectangle R = sliceEditor.ClipRect;
                         // Slices use the same rules as states, but are indexed by
                         // sourceSlice.Index and titled by Caption.
-                        SkinItemSlice sl = SP.Slices[curSlice - 1];     // 以前的state必定在当前slice的左侧
+                        SkinItemSlice sl = item.Slices[curSlice - 1];     // 以前的state必定在当前slice的左侧
                         SaveToSlice(sourceSlice);
                         Rectangle r1 = sl.Bounds;
                         sourceSlice = sl;
-                        if (alt == true || r1.IsEmpty == true)          // 上一个区域为空
+                        if (ctrl || r1.IsEmpty)          // 上一个区域为空
                         {
-                            if (alt == true && ctrl != false)
+                            if (ctrl && alt)
                             { R.Offset(0, -R.Height); }
                             else
                             { R.Offset(-R.Width, 0); }
@@ -1352,8 +1352,8 @@ namespace DORLAVIO.SkinEditor
         /// </summary>
         private void btnNextState_Click(object sender, EventArgs e)
         {
-            Boolean alt = (Control.ModifierKeys & Keys.Control) != 0;
-            Boolean ctrl = (Control.ModifierKeys & Keys.Alt) != 0;
+            Boolean ctrl = (Control.ModifierKeys & Keys.Control) != 0;
+            Boolean alt = (Control.ModifierKeys & Keys.Alt) != 0;
             /// 是状态图片类
             if (sourceState != null)
             {
@@ -1371,9 +1371,9 @@ namespace DORLAVIO.SkinEditor
                     sourceState = ss;
                     // This mirrors the prior-state branch: the box steps one width right, or one
                     // height down with Control and Alt held.
-                    if (alt == true || r1.IsEmpty == true)
+                    if (ctrl || r1.IsEmpty)
                     {
-                        if (alt == true && ctrl != false)
+                        if (ctrl && alt)
                         { R.Offset(0, +R.Height); }
                         else
                         { R.Offset(+R.Width, 0); }
@@ -1393,20 +1393,20 @@ namespace DORLAVIO.SkinEditor
             {
                 if (sourceSlice != null)
                 {
-                    SkinItem SP = sourceSlice.Owner;
-                    if (SP == null)
+                    SkinItem item = sourceSlice.Owner;
+                    if (item == null)
                         return;
                     Int32 curSlice = sourceSlice.Index;
-                    if (curSlice < SP.Slices.Count - 1)
+                    if (curSlice < item.Slices.Count - 1)
                     {
                         Rectangle R = sliceEditor.ClipRect;
-                        SkinItemSlice sl = SP.Slices[curSlice + 1];
+                        SkinItemSlice sl = item.Slices[curSlice + 1];
                         SaveToSlice(sourceSlice);
                         Rectangle r1 = sl.Bounds;
                         sourceSlice = sl;
-                        if (alt == true || r1.IsEmpty == true)
+                        if (ctrl || r1.IsEmpty)
                         {
-                            if (alt == true && ctrl != false)
+                            if (ctrl && alt)
                             { R.Offset(0, +R.Height); }
                             else
                             { R.Offset(+R.Width, 0); }
@@ -1505,13 +1505,13 @@ namespace DORLAVIO.SkinEditor
             if (sliceEditor.Height < 20)
                 sliceEditor.Height = 20;
 
-            Point autoScrollSize = Point.Empty;
+            Point autoScrollPos = Point.Empty;
             if (DesignPanel.VirtualScroll)
-                autoScrollSize.Offset(DesignPanel.AutoScrollPosition);
+                autoScrollPos.Offset(DesignPanel.AutoScrollPosition);
             // It is moved back to the scroll origin when it is not fully in view, or when its
             // corner lies past the image width or height.
             if (!DesignPanel.CheckControlInView(sliceEditor, true))
-                sliceEditor.ResizeBounds(autoScrollSize.X, autoScrollSize.Y, sliceEditor.Width, sliceEditor.Height);
+                sliceEditor.ResizeBounds(autoScrollPos.X, autoScrollPos.Y, sliceEditor.Width, sliceEditor.Height);
             else
             {
                 if (designImage != null)
@@ -1519,7 +1519,7 @@ namespace DORLAVIO.SkinEditor
                     if ((sliceEditor.ClipRect.Left > designImage.Width)
                         || (sliceEditor.ClipRect.Top > designImage.Height)
                         )
-                        sliceEditor.ResizeBounds(autoScrollSize.X, autoScrollSize.Y, sliceEditor.Width, sliceEditor.Height);
+                        sliceEditor.ResizeBounds(autoScrollPos.X, autoScrollPos.Y, sliceEditor.Width, sliceEditor.Height);
                 }
             }
         }
