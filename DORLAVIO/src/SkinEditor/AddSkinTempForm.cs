@@ -41,7 +41,7 @@ namespace DORLAVIO.SkinEditor
         // list. The index is -1 when nothing was loaded, so skinFile is never read then.
         int index = this.cbTemplate.SelectedIndex;
         if (index >= 0)
-          return ((System.Collections.Generic.List<SkinItem>)this.skinFile.Items)[index];
+          return this.skinFile.Items[index];
         return null;
       }
 
@@ -91,7 +91,7 @@ namespace DORLAVIO.SkinEditor
 
     }
 
-    private void AddCtrlSkinFromTemplate_Load(object sender, System.EventArgs e)
+    private void AddSkinTempForm_Load(object sender, System.EventArgs e)
     {
       PopulateSkinList();
     }
@@ -219,7 +219,7 @@ namespace DORLAVIO.SkinEditor
       this.ShowInTaskbar = false;
       this.StartPosition = System.Windows.Forms.FormStartPosition.CenterParent;
       this.Text = "Add control skin by template";
-      this.Load += new System.EventHandler(this.AddCtrlSkinFromTemplate_Load);
+      this.Load += new System.EventHandler(this.AddSkinTempForm_Load);
       this.ResumeLayout(false);
       this.PerformLayout();
 

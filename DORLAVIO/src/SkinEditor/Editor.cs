@@ -25,7 +25,7 @@ namespace DORLAVIO.SkinEditor
 		/// </summary>
 		private static readonly string[] itemState = {"Normal","Hot","Pressed","Disabled","Focused","Undefined"};
 		private static readonly int definedStateNum = 5;
-		private static readonly string skinfileeExtendFilter = "Skin File(*.xml)|*.xml";
+		private static readonly string skinFileFilter = "Skin File(*.xml)|*.xml";
 		private static readonly string SaveSkinDialogTitle = "保存皮肤文件";
 		private static readonly string SkinFiles = "SkinFiles.xml";
 		private const int WM_PARENTNOTIFY = 0x0210;
@@ -174,7 +174,7 @@ namespace DORLAVIO.SkinEditor
 		{
 			OpenFileDialog dlg = new OpenFileDialog();
 			dlg.Multiselect = true;
-			dlg.Filter = skinfileeExtendFilter;
+			dlg.Filter = skinFileFilter;
 			dlg.InitialDirectory = GetDefaultSkinDir();
 			dlg.RestoreDirectory = true;
 			if( dlg.ShowDialog() == DialogResult.OK )
@@ -353,7 +353,7 @@ namespace DORLAVIO.SkinEditor
             EnableAutoSave();
 		}
 
-		private void ReflashToolStripButton_Click(object sender, System.EventArgs e)
+		private void RefreshToolStripButton_Click(object sender, System.EventArgs e)
 		{
 			DORLAVIO.Engine.SkinEngine.RefreshUI();
 		}
@@ -897,7 +897,7 @@ namespace DORLAVIO.SkinEditor
                     dlg.FileName = skinFileName;
                 else
                     dlg.FileName = "NewFile.xml";
-                dlg.Filter = skinfileeExtendFilter;
+                dlg.Filter = skinFileFilter;
                 if (DialogResult.OK == dlg.ShowDialog())
                 {
                     skinFilePath = Path.GetDirectoryName(dlg.FileName);
@@ -1067,7 +1067,7 @@ namespace DORLAVIO.SkinEditor
 		}
 		#endregion
 
-		#region Envinroment method
+		#region Environment methods
 		/// <summary>
 		/// 获取EnvDTE.Solution2
 		/// </summary>
@@ -1314,7 +1314,7 @@ namespace DORLAVIO.SkinEditor
             this.btnRefresh.Name = "btnRefresh";
             this.btnRefresh.Size = new System.Drawing.Size(23, 22);
             this.btnRefresh.Text = "&RefalshUI";
-            this.btnRefresh.Click += new System.EventHandler(this.ReflashToolStripButton_Click);
+            this.btnRefresh.Click += new System.EventHandler(this.RefreshToolStripButton_Click);
             // 
             // btnClear
             // 
