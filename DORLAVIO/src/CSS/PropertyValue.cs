@@ -88,14 +88,13 @@ namespace DORLAVIO.CSS {
       } else {
         try {
           System.Drawing.KnownColor color = (System.Drawing.KnownColor)System.Enum.Parse (typeof (System.Drawing.KnownColor), this.value, true);
-          System.Drawing.Color c = System.Drawing.Color.FromKnownColor (color);
-          return c;
+          return System.Drawing.Color.FromKnownColor (color);
         } catch {
         }
       }
-      int r = (DeHex (hex.Substring (0, 2)));
-      int g = (DeHex (hex.Substring (2, 2)));
-      int b = (DeHex (hex.Substring (4, 2)));
+      int r = DeHex (hex.Substring (0, 2));
+      int g = DeHex (hex.Substring (2, 2));
+      int b = DeHex (hex.Substring (4, 2));
       return System.Drawing.Color.FromArgb (r, g, b);
     }
     /// <summary>
