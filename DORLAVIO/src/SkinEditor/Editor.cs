@@ -62,8 +62,8 @@ namespace DORLAVIO.SkinEditor
 		/// </summary>
 		public void Shutingdown()
 		{
-            DialogResult can = AskSaveSkinFiles(MessageBoxButtons.YesNo);
-            if (can == DialogResult.Yes)
+            DialogResult answer = AskSaveSkinFiles(MessageBoxButtons.YesNo);
+            if (answer == DialogResult.Yes)
             {
                 DORLAVIO.Engine.SkinEngine.SaveAllSkinFile();
             }
@@ -328,21 +328,21 @@ namespace DORLAVIO.SkinEditor
 		/// </summary>
 		private DialogResult AskSaveSkinFiles(MessageBoxButtons buttons)
 		{
-			DialogResult can = DialogResult.No;
+			DialogResult answer = DialogResult.No;
             if (DORLAVIO.Engine.SkinEngine.Modified)
             {
-                can = MessageBox.Show("是否保存修改的皮肤文件?", "保存", buttons, MessageBoxIcon.Question);
+                answer = MessageBox.Show("是否保存修改的皮肤文件?", "保存", buttons, MessageBoxIcon.Question);
             }
-            return can;
+            return answer;
 		}
 
 		private void ClearToolStripButton_Click(object sender, System.EventArgs e)
 		{
             // Cancel leaves everything as it is; Yes saves before the engine and tree are cleared.
-            DialogResult can = AskSaveSkinFiles(MessageBoxButtons.YesNoCancel);
-            if (can == DialogResult.Cancel)
+            DialogResult answer = AskSaveSkinFiles(MessageBoxButtons.YesNoCancel);
+            if (answer == DialogResult.Cancel)
                 return;
-            if (can == DialogResult.Yes)
+            if (answer == DialogResult.Yes)
                 DORLAVIO.Engine.SkinEngine.SaveAllSkinFile();
             if (rootNode!=null)
                 rootNode.Nodes.Clear();
